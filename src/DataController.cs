@@ -263,9 +263,7 @@ namespace IxraVex.Controllers
                                 // a new worker for this tenant.
                                 model.Tenant = endPointKey.Tenant;
                                 model.LastSessionDataUtc = null;
-                                // Local time here, unlike the DateTime.UtcNow used when an
-                                // existing worker is updated.
-                                model.LastUpdateUtc = DateTime.Now;
+                                model.LastUpdateUtc = DateTime.UtcNow;
                                 model.UpdatePowerStateDate = null;
 
 

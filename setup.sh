@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# Installs what the back end needs where it is missing (Mono, fastcgi-mono-server4, nginx), starts
+# PostgreSQL and creates the role and database of the connection string "ScContext".
+set -e
+if ! command -v mono >/dev/null || ! command -v fastcgi-mono-server4 >/dev/null || ! command -v nginx >/dev/null; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends mono-complete mono-fastcgi-server4 nginx-light
+fi
+service postgresql start
+sql() { su postgres -c "psql -tAc \"$1\""; }
+[ "$(sql "SELECT 1 FROM pg_roles WHERE rolname = 'backend'")" = 1 ] || sql "CREATE ROLE backend LOGIN PASSWORD 'backend'"
+[ "$(sql "SELECT 1 FROM pg_database WHERE datname = 'backend'")" = 1 ] || sql "CREATE DATABASE backend OWNER backend"

@@ -1,0 +1,89 @@
+using Shared;
+using System;
+using System.Collections.Specialized;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Xunit;
+
+// The tests change MvcApplication.ConsolidationMode, which all of them share.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// Joins a controller to a request that carries an Authorization header and a URL, and stores
+    /// rows through ScContext. Every test works under a tenant of its own.
+    /// </summary>
+    public static class Call
+    {
+        static Call()
+        {
+            using (ScContext ctx = new ScContext())
+            {
+                ctx.Database.EnsureCreated();
+            }
+        }
+
+        public static T Controller<T>(T controller, string apiKey, string url = "http://scale-data.example.com/") where T : Controller
+        {
+            controller.ControllerContext = new ControllerContext(new Context(new Request(apiKey, new Uri(url))), new RouteData(), controller);
+            return controller;
+        }
+
+        // Stores an access key of a new tenant.
+        public static EndPointKey Key(int citrixMode = 0, string configuration = null, bool isActive = true)
+        {
+            EndPointKey key = new EndPointKey() { ApiKey = Guid.NewGuid().ToString(), Tenant = Guid.NewGuid().ToString(), CitrixMode = citrixMode, Configuration = configuration, IsActive = isActive };
+            Store(key);
+            return key;
+        }
+
+        public static void Store(params object[] rows)
+        {
+            using (ScContext ctx = new ScContext())
+            {
+                ctx.AddRange(rows);
+                ctx.SaveChanges();
+            }
+        }
+
+        public static object Data(ActionResult result)
+        {
+            return Assert.IsType<JsonResult>(result).Data;
+        }
+
+        public static int Status(ActionResult result)
+        {
+            return Assert.IsType<HttpStatusCodeResult>(result).StatusCode;
+        }
+
+        class Context : HttpContextBase
+        {
+            readonly HttpRequestBase request;
+
+            public Context(HttpRequestBase request)
+            {
+                this.request = request;
+            }
+
+            public override HttpRequestBase Request => request;
+        }
+
+        class Request : HttpRequestBase
+        {
+            readonly NameValueCollection headers = new NameValueCollection();
+            readonly Uri url;
+
+            public Request(string apiKey, Uri url)
+            {
+                if (apiKey != null)
+                    headers.Add("Authorization", apiKey);
+                this.url = url;
+            }
+
+            public override NameValueCollection Headers => headers;
+            public override Uri Url => url;
+        }
+    }
+}
