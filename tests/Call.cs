@@ -1,4 +1,5 @@
 using Shared;
+using Shared.SmartScale;
 using System;
 using System.Collections.Specialized;
 using System.Web;
@@ -17,6 +18,8 @@ namespace BackEnd.Tests
     /// </summary>
     public static class Call
     {
+        public static readonly DateTime Now = new DateTime(2026, 12, 13, 10, 0, 0);
+
         static Call()
         {
             using (ScContext ctx = new ScContext())
@@ -37,6 +40,15 @@ namespace BackEnd.Tests
             EndPointKey key = new EndPointKey() { ApiKey = Guid.NewGuid().ToString(), Tenant = Guid.NewGuid().ToString(), CitrixMode = citrixMode, Configuration = configuration, IsActive = isActive };
             Store(key);
             return key;
+        }
+
+        // Stores a worker of this tenant, with what set gives it.
+        public static Worker Worker(string tenant, Action<Worker> set = null)
+        {
+            Worker worker = new Worker() { Id = Guid.NewGuid(), Tenant = tenant, Name = "vm", SiteCollection = "sc", LastUpdateUtc = Now };
+            set?.Invoke(worker);
+            Store(worker);
+            return worker;
         }
 
         public static void Store(params object[] rows)

@@ -16,8 +16,6 @@ namespace BackEnd.Tests
     /// </summary>
     public class JobTests
     {
-        static readonly DateTime Now = new DateTime(2026, 12, 13, 10, 0, 0);
-
         [Fact]
         public void HomeRedirectsToThePortal()
         {
@@ -62,15 +60,14 @@ namespace BackEnd.Tests
         {
             MvcApplication.ConsolidationMode = 0;
             EndPointKey key = Call.Key();
-            Worker worker = new Worker() { Id = Guid.NewGuid(), Tenant = key.Tenant, SiteCollection = "sc" };
-            Call.Store(worker);
+            Worker worker = Call.Worker(key.Tenant);
 
-            var result = Call.Controller(new DataController(), key.ApiKey).SetSessionState(new SessionState() { WorkerId = worker.Id, LocalTime = Now, SessionCountAll = 3, SessionCountConnected = 2, SessionCountDiconnected = 1, Load = 500 });
+            var result = Call.Controller(new DataController(), key.ApiKey).SetSessionState(new SessionState() { WorkerId = worker.Id, LocalTime = Call.Now, SessionCountAll = 3, SessionCountConnected = 2, SessionCountDiconnected = 1, Load = 500 });
 
             Assert.Equal("Success", Call.Data(result));
             using (ScContext ctx = new ScContext())
             {
-                Assert.Equal(new[] { Now.AddMinutes(-1), Now }, ctx.SessionStates.Where(s => s.Tenant == key.Tenant).Select(s => s.LocalTime).OrderBy(t => t).ToArray());
+                Assert.Equal(new[] { Call.Now.AddMinutes(-1), Call.Now }, ctx.SessionStates.Where(s => s.Tenant == key.Tenant).Select(s => s.LocalTime).OrderBy(t => t).ToArray());
             }
             Worker stored = new Worker(worker.Id);
             Assert.Equal(new[] { 3, 2, 1, 500 }, new[] { stored.LastSessionCountAll, stored.LastSessionCountConnected, stored.LastSessionCountDiconnected, stored.LastSessionLoad });
@@ -81,10 +78,9 @@ namespace BackEnd.Tests
         public void SetCitrixWorkerInfoUpdatesTheWorkerAndClearsAMetRequest()
         {
             EndPointKey key = Call.Key();
-            Worker worker = new Worker() { Id = Guid.NewGuid(), Tenant = key.Tenant, UpdatePowerState = "On", UpdatePowerStateDate = DateTime.UtcNow, UpdatePowerRetryCount = 2 };
-            Call.Store(worker);
+            Worker worker = Call.Worker(key.Tenant, w => { w.UpdatePowerState = "On"; w.UpdatePowerStateDate = DateTime.UtcNow; w.UpdatePowerRetryCount = 2; });
 
-            var result = Call.Controller(new DataController(), key.ApiKey).SetCitrixWorkerInfo(new List<CitrixWorkerInfo>() { new CitrixWorkerInfo() { Id = worker.Id, Name = "CORP\\host1", IsInMaintenance = true, CurrentPowerState = "On", LastUpdateUtc = Now } });
+            var result = Call.Controller(new DataController(), key.ApiKey).SetCitrixWorkerInfo(new List<CitrixWorkerInfo>() { new CitrixWorkerInfo() { Id = worker.Id, Name = "CORP\\host1", IsInMaintenance = true, CurrentPowerState = "On", LastUpdateUtc = Call.Now } });
 
             Assert.Equal("Success", Call.Data(result));
             Worker stored = new Worker(worker.Id);
@@ -103,8 +99,8 @@ namespace BackEnd.Tests
             Guid id = Guid.NewGuid();
             DataController controller = Call.Controller(new DataController(), key.ApiKey);
 
-            Assert.Equal("Success", Call.Data(controller.SetWorkerInfo(new Worker() { Id = id, Name = "vm1", SiteCollection = "sc", LastUpdateUtc = Now })));
-            Assert.Equal("Success", Call.Data(controller.SetWorkerInfo(new Worker() { Id = id, Name = "vm2", SiteCollection = "sc", Domain = "corp", LastUpdateUtc = Now })));
+            Assert.Equal("Success", Call.Data(controller.SetWorkerInfo(new Worker() { Id = id, Name = "vm1", SiteCollection = "sc", LastUpdateUtc = Call.Now })));
+            Assert.Equal("Success", Call.Data(controller.SetWorkerInfo(new Worker() { Id = id, Name = "vm2", SiteCollection = "sc", Domain = "corp", LastUpdateUtc = Call.Now })));
 
             Worker stored = new Worker(id);
             Assert.Equal(key.Tenant, stored.Tenant);
@@ -118,18 +114,18 @@ namespace BackEnd.Tests
         {
             EndPointKey key = Call.Key();
 
-            Assert.Equal("Success", Call.Data(Call.Controller(new DataController(), key.ApiKey).SetSessionActive(new SessionActive() { Tenant = "other", LocalTime = Now })));
+            Assert.Equal("Success", Call.Data(Call.Controller(new DataController(), key.ApiKey).SetSessionActive(new SessionActive() { Tenant = "other", LocalTime = Call.Now })));
 
             using (ScContext ctx = new ScContext())
             {
-                Assert.Equal(Now, ctx.SessionActives.Single(s => s.Tenant == key.Tenant).LocalTime);
+                Assert.Equal(Call.Now, ctx.SessionActives.Single(s => s.Tenant == key.Tenant).LocalTime);
             }
         }
 
         [Fact]
         public void GetAgentConfigurationSendsTheSiteCollections()
         {
-            EndPointKey key = Call.Key(2, "{\"CitrixMode\":0,\"SiteCollectionConfigurations\":[{\"Name\":\"sc\",\"ActiveLogoffConditions\":[{\"IdleMinutes\":30}],\"ScaleParameters\":{\"Min\":2,\"Mode\":\"day\"}}]}");
+            EndPointKey key = Call.Key(2, "{\"CitrixMode\":0,\"SiteCollectionConfigurations\":[{\"Name\":\"sc\",\"Extra\":1,\"ActiveLogoffConditions\":[{\"IdleMinutes\":30}],\"ScaleParameters\":{\"Min\":2,\"Mode\":\"day\"}}]}");
 
             object data = Call.Data(Call.Controller(new DataController(), key.ApiKey).GetAgentConfiguration(null));
 
@@ -140,13 +136,12 @@ namespace BackEnd.Tests
         public void GetPowerStateSendsThePendingRequests()
         {
             EndPointKey key = Call.Key();
-            Worker worker = new Worker() { Id = Guid.NewGuid(), Tenant = key.Tenant, Name = "vm1", SiteCollection = "sc", UpdatePowerState = "Off", UpdatePowerStateDate = DateTime.UtcNow.AddDays(-1) };
-            Call.Store(worker);
+            Worker worker = Call.Worker(key.Tenant, w => { w.UpdatePowerState = "Off"; w.UpdatePowerStateDate = DateTime.UtcNow.AddDays(-1); });
 
             var states = Assert.IsType<List<WorkerPowerState>>(Call.Data(Call.Controller(new DataController(), key.ApiKey).GetPowerState(null)));
 
             WorkerPowerState state = Assert.Single(states);
-            Assert.Equal(new object[] { worker.Id, "vm1", "sc", "Off" }, new object[] { state.Id, state.Name, state.SiteCollection, state.ShouldPowerState });
+            Assert.Equal(new object[] { worker.Id, "vm", "sc", "Off" }, new object[] { state.Id, state.Name, state.SiteCollection, state.ShouldPowerState });
         }
     }
 }
