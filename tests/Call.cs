@@ -1,7 +1,9 @@
 using Shared;
 using Shared.SmartScale;
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -57,6 +59,15 @@ namespace BackEnd.Tests
             {
                 ctx.AddRange(rows);
                 ctx.SaveChanges();
+            }
+        }
+
+        // The times of this tenant's stored session reports, in order.
+        public static List<DateTime> SessionTimes(string tenant)
+        {
+            using (ScContext ctx = new ScContext())
+            {
+                return ctx.SessionStates.Where(s => s.Tenant == tenant).Select(s => s.LocalTime).OrderBy(t => t).ToList();
             }
         }
 

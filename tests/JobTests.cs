@@ -65,10 +65,7 @@ namespace BackEnd.Tests
             var result = Call.Controller(new DataController(), key.ApiKey).SetSessionState(new SessionState() { WorkerId = worker.Id, LocalTime = Call.Now, SessionCountAll = 3, SessionCountConnected = 2, SessionCountDiconnected = 1, Load = 500 });
 
             Assert.Equal("Success", Call.Data(result));
-            using (ScContext ctx = new ScContext())
-            {
-                Assert.Equal(new[] { Call.Now.AddMinutes(-1), Call.Now }, ctx.SessionStates.Where(s => s.Tenant == key.Tenant).Select(s => s.LocalTime).OrderBy(t => t).ToArray());
-            }
+            Assert.Equal(new[] { Call.Now.AddMinutes(-1), Call.Now }, Call.SessionTimes(key.Tenant));
             Worker stored = new Worker(worker.Id);
             Assert.Equal(new[] { 3, 2, 1, 500 }, new[] { stored.LastSessionCountAll, stored.LastSessionCountConnected, stored.LastSessionCountDiconnected, stored.LastSessionLoad });
             Assert.NotNull(stored.LastSessionDataUtc);

@@ -14,14 +14,6 @@ namespace BackEnd.Tests
     /// </summary>
     public class RuleTests
     {
-        static List<DateTime> SessionTimes(string tenant)
-        {
-            using (ScContext ctx = new ScContext())
-            {
-                return ctx.SessionStates.Where(s => s.Tenant == tenant).Select(s => s.LocalTime).OrderBy(t => t).ToList();
-            }
-        }
-
         [Fact]
         public void UnknownOrInactiveKeysGet401AndAMissingHeader400()
         {
@@ -48,7 +40,7 @@ namespace BackEnd.Tests
             Assert.Equal(400, Call.Status(c.SetCitrixWorkerInfo(new List<CitrixWorkerInfo>() { new CitrixWorkerInfo() { Id = first.Id, Name = "first", LastUpdateUtc = Call.Now }, new CitrixWorkerInfo() { Id = last.Id, Name = "last", LastUpdateUtc = early }, new CitrixWorkerInfo() { Id = last.Id, Name = "after", LastUpdateUtc = Call.Now } })));
 
             Assert.Equal(new[] { "first", "vm" }, new[] { new Worker(first.Id).Name, new Worker(last.Id).Name });
-            Assert.Empty(SessionTimes(key.Tenant));
+            Assert.Empty(Call.SessionTimes(key.Tenant));
             using (ScContext ctx = new ScContext())
             {
                 Assert.False(ctx.SessionActives.Any(s => s.Tenant == key.Tenant));
@@ -67,8 +59,8 @@ namespace BackEnd.Tests
             MvcApplication.ConsolidationMode = 1;
             Call.Store(new SessionState() { Tenant = key.Tenant, WorkerId = worker.Id, LocalTime = Call.Now });
             c.SetSessionState(new SessionState() { Tenant = otherKey.Tenant, WorkerId = worker.Id, LocalTime = Call.Now.AddMinutes(1) });
-            Assert.Equal(new[] { Call.Now, Call.Now.AddMinutes(1) }, SessionTimes(key.Tenant));
-            Assert.Empty(SessionTimes(otherKey.Tenant));
+            Assert.Equal(new[] { Call.Now, Call.Now.AddMinutes(1) }, Call.SessionTimes(key.Tenant));
+            Assert.Empty(Call.SessionTimes(otherKey.Tenant));
 
             // 2: no session row, but the worker's values; a worker of another tenant stays as it is.
             MvcApplication.ConsolidationMode = 2;
@@ -85,7 +77,7 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { 4, 0 }, new[] { new Worker(worker.Id).LastSessionCountConnected, new Worker(stale.Id).LastSessionCountConnected });
             c.SetSessionState(new SessionState() { WorkerId = worker.Id, LocalTime = Call.Now, SessionCountAll = 4, SessionCountConnected = 1 });
             Assert.Equal(1, new Worker(worker.Id).LastSessionCountConnected);
-            Assert.Equal(2, SessionTimes(key.Tenant).Count);
+            Assert.Equal(2, Call.SessionTimes(key.Tenant).Count);
         }
 
         [Fact]
