@@ -1,3 +1,4 @@
+using System;
 using System.Web;
 using System.Web.Mvc;
 
@@ -7,9 +8,9 @@ namespace IxraVex.Controllers
     {
         public ActionResult Index()
         {
-            // Sends this host to its portal counterpart by replacing every "-data" in the URL with
-            // "-portal".
-            return RedirectPermanent(Request.Url.AbsoluteUri.Replace("-data", "-portal"));
+            // Sends this host to its portal counterpart by replacing "-data" in the host name with
+            // "-portal"; path and query stay as they are.
+            return RedirectPermanent(new UriBuilder(Request.Url) { Host = Request.Url.Host.Replace("-data", "-portal") }.Uri.AbsoluteUri);
         }
     }
 }
