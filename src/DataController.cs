@@ -65,7 +65,7 @@ namespace IxraVex.Controllers
                             // seconds old and the total session count matches it; otherwise the
                             // existing values stay as they are. A missing timestamp becomes
                             // DateTime.MinValue, so a worker that has never reported never passes.
-                            if (Math.Abs(((DateTime)(worker.LastSessionDataUtc ?? DateTime.MinValue) - DateTime.UtcNow).TotalSeconds) < 90 && worker.LastSessionCountAll == model.SessionCountAll)
+                            if (Math.Abs(((worker.LastSessionDataUtc ?? DateTime.MinValue) - DateTime.UtcNow).TotalSeconds) < 90 && worker.LastSessionCountAll == model.SessionCountAll)
                             {
                                 worker.LastSessionCountConnected = model.SessionCountConnected;
                                 worker.LastSessionCountDiconnected = model.SessionCountDiconnected;
@@ -206,7 +206,7 @@ namespace IxraVex.Controllers
                                 // The same 90-second and matching-total rule as in
                                 // SetSessionState; the other fields are updated whether or not it
                                 // holds.
-                                if (Math.Abs(((DateTime)(worker.LastSessionDataUtc ?? DateTime.MinValue) - DateTime.UtcNow).TotalSeconds) < 90 && worker.LastSessionCountAll == model.LastSessionCountAll)
+                                if (Math.Abs(((worker.LastSessionDataUtc ?? DateTime.MinValue) - DateTime.UtcNow).TotalSeconds) < 90 && worker.LastSessionCountAll == model.LastSessionCountAll)
                                 {
                                     // If we don't have data session from either the v3 api or v2, do nothing!
                                     worker.LastSessionCountConnected = model.LastSessionCountConnected;
