@@ -96,11 +96,10 @@ namespace IxraVex.Controllers
                                 if (!ctx.SessionStates.Where(v => v.Tenant == model.Tenant && v.LocalTime == checkDateTime && v.WorkerId == model.WorkerId).ToList().Any())
                                 {
                                     System.Diagnostics.Trace.TraceWarning("MISSING VALUE --- " + model.WorkerName + " --- " + checkDateTime.ToString("o"));
-                                    SessionState sessionState = new SessionState();
                                     // This is the same object as model, not a copy: the Guid and
                                     // LocalTime changes below also change model, and Guid.Empty
                                     // lets the save go in as a new row.
-                                    sessionState = model;
+                                    SessionState sessionState = model;
                                     sessionState.Guid = Guid.Empty;
                                     sessionState.LocalTime = checkDateTime;
                                     sessionState.SaveChanges();
