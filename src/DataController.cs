@@ -325,8 +325,7 @@ namespace IxraVex.Controllers
         public ActionResult GetMasterUtcTime()
         {
             // Hosts use this round-trip ("O") UTC timestamp as the server's reference clock.
-            var dateTime = DateTime.UtcNow.AddYears(0);
-            return Content(dateTime.ToString("O"));
+            return Content(DateTime.UtcNow.ToString("O"));
         }
 
         [HttpGet]
