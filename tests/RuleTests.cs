@@ -10,7 +10,7 @@ using Xunit;
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// The rules, branches and error paths that DataController's jobs rest on.
+    /// The rules, branches and error paths that DataController's actions rest on.
     /// </summary>
     public class RuleTests
     {

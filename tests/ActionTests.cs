@@ -12,9 +12,9 @@ using Xunit;
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// One test for each job of the back end.
+    /// One test for each action of the back end.
     /// </summary>
-    public class JobTests
+    public class ActionTests
     {
         [Fact]
         public void HomeRedirectsToThePortal()
